@@ -1,0 +1,14 @@
+namespace MELLATRA.Core.Enums;
+
+public enum DownloadStatus
+{
+    /// <summary>
+    /// New tasks start here.
+    /// </summary>
+    Queued,
+    Downloading,
+    Paused,
+    Completed,
+    Failed,
+    Cancelled
+}
