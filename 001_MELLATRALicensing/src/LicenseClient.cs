@@ -74,7 +74,7 @@ public class LicenseClient : IDisposable
                 // The message gets an "(offline)" suffix, ServerTime stays null, and the same
                 // cached token is handed back.
                 return new LicenseStatus(
-                    IsValid: offline.Valid,
+                    Valid: offline.Valid,
                     Message: offline.Message + " (offline)",
                     Plan: offline.Plan,
                     ExpiresAt: offline.ExpiresAt,
@@ -139,7 +139,7 @@ public class LicenseClient : IDisposable
                 null, null, null, null, false, null);
 
         return new LicenseStatus(
-            IsValid: result.Success,
+            Valid: result.Success,
             Message: result.Message,
             Plan: result.Plan,
             ExpiresAt: result.ExpiresAt,
