@@ -3,6 +3,7 @@ using MELLATRA.Scheduler.Models;
 using MELLATRA.Scheduler.Storage;
 using Quartz;
 using Quartz.Impl;
+using SchedulerRepository = MELLATRA.Scheduler.Storage.SchedulerRepository;
 
 namespace MELLATRA.Scheduler;
 
@@ -172,7 +173,7 @@ public sealed class SchedulerService : IAsyncDisposable
         {
             RepeatMode.Once => job.StartAt,
             RepeatMode.Daily => job.StartAt <= now
-                                     ? now.Date.AddDays(1).Add(job.StartAt.TimeOfDay)
+                                     ? new DateTimeOffset(now.Date.AddDays(1), TimeSpan.Zero) + job.StartAt.TimeOfDay
                                      : job.StartAt,
             RepeatMode.Weekly => ComputeNextWeekly(job.StartAt, job.DayOfWeek, now),
             _ => job.StartAt,

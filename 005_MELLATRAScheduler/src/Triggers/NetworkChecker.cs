@@ -14,7 +14,7 @@ public static class NetworkChecker
     /// <summary>
     /// Uses ICMP, so a network that blocks ping reads as offline even if HTTP would work.
     /// </summary>
-    private const string PingHost = "8.8.8.8";   // Google DNS — fast and reliable
+    public static string PingHost { get; set; } = "8.8.8.8";   // Google DNS — fast and reliable
     private const int TimeoutMs = 3_000;
 
     /// <summary>Returns true if the machine can reach an external host.</summary>

@@ -11,7 +11,7 @@ namespace MELLATRA.Scheduler.Triggers;
 public static class SpeedGate
 {
     // Public 1 MB test file.
-    private const string ProbeUrl = "https://proof.ovh.net/files/1Mb.dat"; // 1 MB
+    public static string ProbeUrl { get; set; } = "https://proof.ovh.net/files/1Mb.dat"; // 1 MB
     /// <summary>
     /// Reading stops after this many bytes even if the server sends more.
     /// </summary>
