@@ -41,8 +41,8 @@ class Program
             // than just being skipped.
             if (msg is null) break;
 
-            // Action is matched case-insensitively; a missing action would make this throw, since
-            // it is dereferenced directly.
+            // Action is matched case-insensitively; a missing action reads as empty and gets the
+            // unknown-action answer.
             switch (msg.Action.ToLowerInvariant())
             {
                 case "download":
