@@ -12,6 +12,7 @@ using MELLATRA.UI.ViewModels;
 using MELLATRA.UI.Views;
 using Application = System.Windows.Application;
 using ContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
+using NotifyIcon = System.Windows.Forms.NotifyIcon;
 using MessageBox = System.Windows.MessageBox;
 
 namespace MELLATRA.UI;
@@ -79,7 +80,7 @@ public partial class App : Application
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MELLATRA");
         _licenseChecker = new MELLATRA.Licensing.LicenseChecker(
             serverUrl: Settings.LicenseServerUrl,
-            dataDirectory: licenseDir);
+            cacheDirectory: licenseDir);
         _licenseChecker.LicenseChanged += OnLicenseChanged;
 
         var startArgs = e.Args;
@@ -88,8 +89,8 @@ public partial class App : Application
         // closing it does not end the app by itself.
         var checkResult = await _licenseChecker.CheckOnStartupAsync();
         var needsActivation = checkResult.State is not
-            (MELLATRA.Licensing.LicenseState.Valid or
-            MELLATRA.Licensing.LicenseState.Grace);
+            (MELLATRA.Licensing.LicenseState.Active or
+            MELLATRA.Licensing.LicenseState.Trial);
 
         if (needsActivation)
         {
@@ -130,7 +131,7 @@ public partial class App : Application
 
         // Start background update check (errors are silently ignored; does not affect startup)
         _ = MELLATRA.UI.Services.AutoUpdater.CheckAsync(
-            autoUpdateEnabled: true,
+            silent: true,
             serverUrl: Settings.UpdateServerUrl);
 
         // With --minimized the window is never shown and the app lives only in the tray.
@@ -170,9 +171,9 @@ public partial class App : Application
 
     private void OnLicenseChanged(MELLATRA.Licensing.LicenseInfo info)
     {
-        // Don't show a dialog if still Valid or in grace
-        if (info.State is MELLATRA.Licensing.LicenseState.Valid or
-                          MELLATRA.Licensing.LicenseState.Grace) return;
+        // Don't show a dialog if still Active or in trial
+        if (info.State is MELLATRA.Licensing.LicenseState.Active or
+                          MELLATRA.Licensing.LicenseState.Trial) return;
 
         // Don't show a dialog repeatedly if periodic server checks fail while already deactivated
         if (_mainWindow == null) return;

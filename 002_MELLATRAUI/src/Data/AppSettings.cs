@@ -64,7 +64,7 @@ public class AppSettings
     
     /// <summary>
     /// A category with no entry or a blank path falls back to DefaultSavePath; keys are the enum
-    /// names, such as "Videos".
+    /// names, such as "Video".
     /// </summary>
     public string GetSavePath(DownloadCategory category)
     {

@@ -14,16 +14,16 @@ public static class CategoryHelper
     private static readonly HashSet<string> _progs = [".exe", ".msi", ".dmg", ".pkg", ".zip", ".rar", ".7z", ".tar", ".gz"];
 
     /// <summary>
-    /// The extension is lower-cased and includes the dot, so "Movie.MKV" gives ".mkv" and Videos; a
-    /// name without an extension gives Other.
+    /// The extension is lower-cased and includes the dot, so "Movie.MKV" gives ".mkv" and Video; a
+    /// name without an extension gives General.
     /// </summary>
     public static DownloadCategory FromFileName(string fileName)
     {
         var ext = Path.GetExtension(fileName).ToLowerInvariant();
         if (_docs.Contains(ext))  return DownloadCategory.Documents;
         if (_music.Contains(ext)) return DownloadCategory.Music;
-        if (_video.Contains(ext)) return DownloadCategory.Videos;
+        if (_video.Contains(ext)) return DownloadCategory.Video;
         if (_progs.Contains(ext)) return DownloadCategory.Programs;
-        return DownloadCategory.Other;
+        return DownloadCategory.General;
     }
 }

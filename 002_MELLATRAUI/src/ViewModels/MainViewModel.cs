@@ -65,7 +65,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         UpdateLicenseBadge(licenseChecker?.Current);
         if (licenseChecker is not null)
             licenseChecker.LicenseChanged += OnLicenseChanged;
-        var handler = new HttpProtocolHandler();
+        var handler = new HttpProtocolHandler(settings.Proxy);
         _queue = new DownloadQueue(handler, settings.MaxConcurrentDownloads, settings.MaxSegmentsPerDownload);
         _queue.ProgressChanged += OnProgressChanged;
         _queue.StatusChanged   += OnStatusChanged;
@@ -89,9 +89,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         foreach (var rec in _repo.LoadAll())
         {
-            // A task that was Active or Queued when history was saved cannot still be running at
+            // A task that was Downloading or Queued when history was saved cannot still be running at
             // startup, so it is shown as Paused and can be resumed by the user.
-            var status = rec.Status is DownloadStatus.Active or DownloadStatus.Queued
+            var status = rec.Status is DownloadStatus.Downloading or DownloadStatus.Queued
                 ? DownloadStatus.Paused : rec.Status;
             var task = new DownloadTask
             {
@@ -204,7 +204,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             foreach (var item in targets)
                 if (_taskCts.TryGetValue(item.Task.Id, out var cts)) cts.Cancel();
     }
-    private bool CanPause() => SelectedItem?.Status == DownloadStatus.Active
+    private bool CanPause() => SelectedItem?.Status == DownloadStatus.Downloading
                                || SelectedItem?.Status == DownloadStatus.Queued;
 
     [RelayCommand(CanExecute = nameof(CanResume))]
@@ -332,7 +332,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private async Task CheckForUpdatesAsync()
     {
-        await AutoUpdater.CheckAsync(interactive: false, serverUrl: _settings.UpdateServerUrl);
+        await AutoUpdater.CheckAsync(silent: true, serverUrl: _settings.UpdateServerUrl);
     }
 
     [RelayCommand]
@@ -356,8 +356,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     private void UpdateLicenseBadge(LicenseInfo? info)
     {
-        // A missing checker or a NotFound state both show the activation prompt.
-        if (info is null || info.State == LicenseState.NotFound)
+        // A missing checker or a NoLicense state both show the activation prompt.
+        if (info is null || info.State == LicenseState.NoLicense)
         {
             LicenseBadge   = "⚠ No License";
             LicenseTooltip = "Click to activate MELLATRA";
@@ -445,7 +445,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         // Grabs bypass the download queue, so the row's status and progress are driven directly
         // here rather than by queue events.
-        itemVm.UpdateStatus(DownloadStatus.Active);
+        itemVm.UpdateStatus(DownloadStatus.Downloading);
         if (knownSize > 0) itemVm.UpdateProgress(0, knownSize, 0, null);
 
         // Fire-and-forget: every exception is caught inside, and UI updates go back through the
@@ -502,8 +502,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     // the format list may be missing or differ from the output.
                     task.FileSize = new FileInfo(fullPath).Length;
                     itemVm.UpdateProgress(task.FileSize, task.FileSize, 0, null);
+                    task.Status = DownloadStatus.Completed;
                     itemVm.UpdateStatus(DownloadStatus.Completed);
                     _repo.Upsert(task);
+                    ((App)Application.Current).ShowDownloadCompleteNotification(task.FileName);
                     UpdateStatusBar();
                 });
             }
@@ -551,6 +553,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
             if (vm is null) return;
             vm.UpdateStatus(e.NewStatus);
             _repo.Upsert(vm.Task);
+            if (e.NewStatus == DownloadStatus.Completed)
+                ((App)Application.Current).ShowDownloadCompleteNotification(vm.Task.FileName);
             // Status changes affect whether Pause and Resume are allowed, so the commands are told
             // to re-query CanExecute.
             PauseSelectedCommand.NotifyCanExecuteChanged();
@@ -563,7 +567,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     private void UpdateStatusBar()
     {
-        ActiveCount = AllDownloads.Count(v => v.Status == DownloadStatus.Active);
+        ActiveCount = AllDownloads.Count(v => v.Status == DownloadStatus.Downloading);
         // Paused, completed and restored rows report zero speed, so the total reflects only
         // downloads that are moving.
         TotalSpeed  = AllDownloads.Sum(v => v.Speed);
