@@ -166,6 +166,7 @@ public class DownloadEngineTests
 
         Assert.Equal(DownloadStatus.Failed, task.Status);
         Assert.False(File.Exists(dir.File(name)));
+        StateManager.Delete(task);
     }
 
     [Fact]
