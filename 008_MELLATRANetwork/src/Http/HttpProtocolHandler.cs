@@ -77,8 +77,9 @@ public class HttpProtocolHandler : IProtocolHandler
         response.EnsureSuccessStatusCode();
 
         await using Stream body = await response.Content.ReadAsStreamAsync(ct);
+        // Unbuffered, so every byte counted in Downloaded is already in the file
         await using var file = new FileStream(
-            segment.TempFilePath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read, BufferSize, useAsync: true);
+            segment.TempFilePath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read, bufferSize: 0, useAsync: true);
         // A resume continues right after the bytes already written
         file.SetLength(segment.Downloaded);
         file.Seek(0, SeekOrigin.End);
