@@ -135,9 +135,9 @@ public sealed class SchedulerService : IAsyncDisposable
                 trigger.WithSimpleSchedule(s => s.WithIntervalInHours(24).RepeatForever()),
             RepeatMode.Weekly =>
                 trigger.WithCronSchedule(BuildWeeklyCron(
-                                             job.DayOfWeek ?? (int)job.StartAt.DayOfWeek,
-                                             job.StartAt.Hour,
-                                             job.StartAt.Minute)),
+                                             job.DayOfWeek ?? (int)job.StartAt.ToLocalTime().DayOfWeek,
+                                             job.StartAt.ToLocalTime().Hour,
+                                             job.StartAt.ToLocalTime().Minute)),
             _ => trigger,  // Once – no repeat
         };
 

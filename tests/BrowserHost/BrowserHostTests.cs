@@ -132,9 +132,15 @@ public class BrowserHostTests
 
         using JsonDocument manifest = JsonDocument.Parse(File.ReadAllText(dir.File("com.mellatra.host.json")));
         Assert.Equal(dir.File("MELLATRA.BrowserHost"), manifest.RootElement.GetProperty("path").GetString());
-        Assert.True(File.Exists(dir.File("com.mellatra.host.firefox.json")));
-        foreach (string key in hostKeys)
+        foreach (string key in hostKeys[..2])
             Assert.Equal(dir.File("com.mellatra.host.json"), File.ReadAllText(Path.Combine(key, "(Default)")));
+
+        string firefoxManifest = File.ReadAllText(Path.Combine(hostKeys[2], "(Default)"));
+        Assert.Equal(dir.File("com.mellatra.host.firefox.json"), firefoxManifest);
+        using JsonDocument firefox = JsonDocument.Parse(File.ReadAllText(firefoxManifest));
+        Assert.Equal(dir.File("MELLATRA.BrowserHost"), firefox.RootElement.GetProperty("path").GetString());
+        Assert.Equal("mellatra@mellatra.example",
+            Assert.Single(firefox.RootElement.GetProperty("allowed_extensions").EnumerateArray()).GetString());
 
         await RunHostAsync(dir.File("MELLATRA.BrowserHost"), "--uninstall", appData);
 

@@ -83,6 +83,37 @@ public class SchedulerTests
         }
     }
 
+    [Fact]
+    public async Task AWeeklyJobFiresOnItsLocalDayAndTime()
+    {
+        // As EditJobViewModel.BuildJob builds it: a local date and time stored in UTC, a local day.
+        DateTime startDate = DateTime.Today.AddDays(1);
+        var job = new ScheduledJob
+        {
+            Repeat = RepeatMode.Weekly, DayOfWeek = (int)DayOfWeek.Wednesday,
+            StartAt = new DateTimeOffset(startDate.AddHours(8), TimeZoneInfo.Local.GetUtcOffset(startDate)).ToUniversalTime(),
+        };
+        using var repo = new SchedulerRepository();
+        var service = new SchedulerService(repo, (_, _) => Task.CompletedTask);
+        try
+        {
+            await service.StartAsync();
+            await service.ScheduleAsync(job);
+
+            IScheduler quartz = await new StdSchedulerFactory().GetScheduler();
+            DateTimeOffset next = (await quartz.GetTrigger(new TriggerKey($"trigger-{job.Id}")))!
+                .GetNextFireTimeUtc()!.Value.ToLocalTime();
+            Assert.Equal(DayOfWeek.Wednesday, next.DayOfWeek);
+            Assert.Equal(new TimeSpan(8, 0, 0), next.TimeOfDay);
+            Assert.InRange(next, job.StartAt, job.StartAt.AddDays(7));
+        }
+        finally
+        {
+            await service.StopAsync();
+            repo.Delete(job.Id);
+        }
+    }
+
     [Theory]
     [InlineData(0, true)]
     [InlineData(1, true)]

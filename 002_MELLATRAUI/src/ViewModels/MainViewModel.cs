@@ -171,7 +171,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         return $"{name} ({n}){ext}";
     }
 
-    internal void StartDownload(DownloadTask task)
+    internal Task StartDownload(DownloadTask task)
     {
         // Picks a free name before the record is saved, so an existing file on disk is never
         // overwritten.
@@ -188,8 +188,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         // The continuation runs whether the task completes, fails or is cancelled, so the token
         // entry is always removed and the status bar is refreshed on the UI thread.
-        _queue.EnqueueAsync(task, DownloadPriority.Normal, cts.Token)
-              .ContinueWith(_ => { RemoveCts(task.Id); Application.Current.Dispatcher.Invoke(UpdateStatusBar); });
+        var run = _queue.EnqueueAsync(task, DownloadPriority.Normal, cts.Token);
+        run.ContinueWith(_ => { RemoveCts(task.Id); Application.Current.Dispatcher.Invoke(UpdateStatusBar); });
+        return run;
     }
 
     [RelayCommand(CanExecute = nameof(CanPause))]
@@ -217,7 +218,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             ResumeTask(item.Task);
     }
     private bool CanResume() => SelectedItem?.Status == DownloadStatus.Paused;
-    private void ResumeTask(DownloadTask task)
+    private Task ResumeTask(DownloadTask task)
     {
         task.Status   = DownloadStatus.Queued;
         // Existing comment explains segments; status goes back to Queued so the queue treats this
@@ -227,8 +228,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
         lock (_ctsLock) _taskCts[task.Id] = cts;
         // Unlike StartDownload, this continuation does not refresh the status bar, so it updates
         // only through queue events.
-        _queue.EnqueueAsync(task, DownloadPriority.Normal, cts.Token)
-              .ContinueWith(_ => RemoveCts(task.Id));
+        var run = _queue.EnqueueAsync(task, DownloadPriority.Normal, cts.Token);
+        run.ContinueWith(_ => RemoveCts(task.Id));
+        return run;
     }
 
     [RelayCommand(CanExecute = nameof(CanDelete))]
@@ -301,7 +303,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 string.Equals(v.Task.Url, job.Url, StringComparison.OrdinalIgnoreCase) &&
                 v.Status == DownloadStatus.Paused);
 
-            if (existing is not null) { ResumeTask(existing.Task); return; }
+            if (existing is not null) return ResumeTask(existing.Task);
 
             // Throws for a URL that is not absolute; the exception ends up in the returned task.
             var uri      = new Uri(job.Url);
@@ -317,8 +319,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
                                ? _settings.DefaultSavePath : job.SavePath,
                 Category = DownloadCategory.General,
             };
-            StartDownload(task);
-        }).Task;
+            return StartDownload(task);
+        }).Task.Unwrap();
     }
 
     [RelayCommand]
@@ -518,7 +520,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
                 await Application.Current.Dispatcher.InvokeAsync(() =>
                 {
+                    task.Status = DownloadStatus.Failed;
                     itemVm.UpdateStatus(DownloadStatus.Failed);
+                    _repo.Upsert(task);
                     MessageBox.Show($"Media grab failed:\n{ex.Message}",
                         "MELLATRA — Media Grabber", MessageBoxButton.OK, MessageBoxImage.Error);
                 });

@@ -59,7 +59,7 @@ public partial class SchedulerViewModel : ObservableObject
     {
         // Guards against the selection being cleared between the enabled check and the call.
         if (SelectedJob == null) return;
-        var edit = EditJobViewModel.FromJob(SelectedJob.Job);
+        var edit = EditJobViewModel.FromJob(_repo.Load(SelectedJob.Job.Id) ?? SelectedJob.Job);
         var dlg = new EditJobDialog(edit) { Owner = Application.Current.MainWindow };
         if (dlg.ShowDialog() != true) return;
 

@@ -17,8 +17,8 @@ public static class RegistryInstaller
     private const string FirefoxPath = @"Software\Mozilla\NativeMessagingHosts\com.mellatra.host";
 
     /// <summary>
-    /// Writes both manifest files first, then points every browser key at the Chrome-format
-    /// manifest path.
+    /// Writes both manifest files first, then points the Chrome and Edge keys at the Chrome-format
+    /// manifest and the Firefox key at the Firefox manifest beside it.
     /// </summary>
     public static void Install(string hostExePath)
     {
@@ -26,9 +26,7 @@ public static class RegistryInstaller
 
         foreach (var path in ChromeEdgePaths)
             SetKey(path, manifestPath);
-        // Firefox is pointed at the same Chrome-format file; the .firefox.json written next to it
-        // is not what this key references.
-        SetKey(FirefoxPath, manifestPath);
+        SetKey(FirefoxPath, Path.ChangeExtension(manifestPath, ".firefox.json"));
     }
 
     public static void Uninstall()
