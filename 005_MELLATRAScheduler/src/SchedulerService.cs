@@ -128,6 +128,9 @@ public sealed class SchedulerService : IAsyncDisposable
                      ? DateTimeOffset.UtcNow.AddSeconds(5)
                      : job.StartAt);
 
+        // Quartz reads a cron in the machine's time zone, so the weekly day and time are local.
+        var localStart = job.StartAt.ToLocalTime();
+
         // Apply repeat variant.
         trigger = job.Repeat switch
         {
@@ -135,9 +138,9 @@ public sealed class SchedulerService : IAsyncDisposable
                 trigger.WithSimpleSchedule(s => s.WithIntervalInHours(24).RepeatForever()),
             RepeatMode.Weekly =>
                 trigger.WithCronSchedule(BuildWeeklyCron(
-                                             job.DayOfWeek ?? (int)job.StartAt.ToLocalTime().DayOfWeek,
-                                             job.StartAt.ToLocalTime().Hour,
-                                             job.StartAt.ToLocalTime().Minute)),
+                                             job.DayOfWeek ?? (int)localStart.DayOfWeek,
+                                             localStart.Hour,
+                                             localStart.Minute)),
             _ => trigger,  // Once – no repeat
         };
 
