@@ -43,12 +43,12 @@ public class AppSettings
     {
         try
         {
-            // An unreadable or invalid file falls through to fresh defaults, which then overwrite
-            // it on disk.
+            // An unreadable or invalid file gives fresh defaults for this run and is left on disk;
+            // only a missing file gets the defaults written.
             if (File.Exists(_filePath))
                 return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(_filePath)) ?? new AppSettings();
         }
-        catch {}
+        catch { return new AppSettings(); }
 
         var settings = new AppSettings();
         settings.Save();

@@ -96,7 +96,7 @@ public static class AutoUpdater
 
         resp.EnsureSuccessStatusCode();
 
-        var doc  = JsonDocument.Parse(await resp.Content.ReadAsStringAsync(ct));
+        using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync(ct));
         var root = doc.RootElement;
 
         // A missing "version" or "downloadUrl" property throws KeyNotFoundException; releaseNotes
@@ -104,6 +104,8 @@ public static class AutoUpdater
         var versionStr = root.GetProperty("version").GetString() ?? string.Empty;
         if (!Version.TryParse(versionStr, out var latest))
             return (null, null, null);   // can't parse — skip the prompt
+        // Cut to Major.Minor.Build like the running version, so a revision alone is no update.
+        latest = new Version(latest.Major, latest.Minor, Math.Max(latest.Build, 0));
 
         var downloadUrl  = root.GetProperty("downloadUrl").GetString();
         string? notes    = root.TryGetProperty("releaseNotes", out var n) ? n.GetString() : null;

@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using System.Windows;
 using MELLATRA.UI.ViewModels;
+using Serilog;
 
 namespace MELLATRA.UI.Services;
 
@@ -48,8 +49,9 @@ public sealed class BrowserPipeServer : IDisposable
             {
                 break;
             }
-            catch
+            catch (Exception ex)
             {
+                Log.Warning(ex, "Browser download request failed");
                 // Brief pause before retrying so a transient error doesn't spin the loop.
                 await Task.Delay(500, ct);
             }

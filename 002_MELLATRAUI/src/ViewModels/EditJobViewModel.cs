@@ -60,12 +60,12 @@ public partial class EditJobViewModel : ObservableObject
         // A failed parse is ignored and leaves midnight, so text such as "8h" schedules the job at
         // 00:00.
         TimeOnly.TryParse(StartTime, out var time);
-        // Seconds are dropped and the offset is the local one for StartDate, so a date across a
-        // daylight-saving change gets that day's offset rather than today's.
+        // Seconds are dropped and the offset is the local one at StartDate and that time, so a date
+        // across a daylight-saving change gets that moment's offset rather than today's.
         var startAt = new DateTimeOffset(
             StartDate.Year, StartDate.Month, StartDate.Day,
             time.Hour, time.Minute, 0,
-            TimeZoneInfo.Local.GetUtcOffset(StartDate));
+            TimeZoneInfo.Local.GetUtcOffset(StartDate.Date + time.ToTimeSpan()));
 
         return new ScheduledJob
         {

@@ -500,6 +500,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
                 await Application.Current.Dispatcher.InvokeAsync(() =>
                 {
+                    // A row deleted during the grab stays deleted.
+                    if (!AllDownloads.Contains(itemVm)) return;
                     // The real size is read from the finished file, because the size reported by
                     // the format list may be missing or differ from the output.
                     task.FileSize = new FileInfo(fullPath).Length;
@@ -520,6 +522,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
                 await Application.Current.Dispatcher.InvokeAsync(() =>
                 {
+                    if (!AllDownloads.Contains(itemVm)) return;
                     task.Status = DownloadStatus.Failed;
                     itemVm.UpdateStatus(DownloadStatus.Failed);
                     _repo.Upsert(task);
@@ -588,6 +591,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         vm.ResumeRequested += v => ResumeTask(v.Task);
         vm.DeleteRequested += v =>
         {
+            lock (_ctsLock) { if (_taskCts.TryGetValue(v.Task.Id, out var c)) c.Cancel(); }
             AllDownloads.Remove(v);
             _repo.Delete(v.Task.Id);
             ApplyCategoryFilter();

@@ -39,6 +39,7 @@ public partial class MediaGrabViewModel : ObservableObject
         try
         {
             var result = await _grabber.GetFormatsAsync(Url, ct);
+            ct.ThrowIfCancellationRequested();
             foreach (var f in result) Formats.Add(f);
 
             // A recommended format wins; otherwise the first one is used, and an empty list leaves
@@ -67,11 +68,12 @@ public partial class MediaGrabViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Any edit to the address drops formats fetched for the old one, so a download can't pair a
-    /// new address with stale formats.
+    /// Any edit to the address drops formats fetched for the old one and cancels a fetch still
+    /// running for it, so a download can't pair a new address with stale formats.
     /// </summary>
     partial void OnUrlChanged(string value)
     {
+        FetchFormatsCommand.Cancel();
         Formats.Clear();
         CanDownload = false;
         StatusText = "Enter a video page URL and click Fetch Formats.";

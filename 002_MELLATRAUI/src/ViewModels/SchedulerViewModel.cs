@@ -65,11 +65,12 @@ public partial class SchedulerViewModel : ObservableObject
 
         // The existing Id is passed so the edit replaces that job rather than scheduling a new
         // one.
-        var updated = edit.BuildJob(SelectedJob.Job.Id);
+        var row = SelectedJob;
+        var updated = edit.BuildJob(row.Job.Id);
         await _service.ScheduleAsync(updated);
         // The row keeps wrapping the old job object, so Job still holds the values from before the
         // edit; only the shown text changes.
-        SelectedJob.Refresh(updated);
+        row.Refresh(updated);
     }
 
     [RelayCommand(CanExecute = nameof(HasSelection))]
@@ -82,8 +83,9 @@ public partial class SchedulerViewModel : ObservableObject
         if (result != MessageBoxResult.Yes) return;
 
         // The row is removed only after the unschedule finishes, so a failure leaves it visible.
-        await _service.UnscheduleAsync(SelectedJob.Job.Id);
-        Jobs.Remove(SelectedJob);
+        var row = SelectedJob;
+        await _service.UnscheduleAsync(row.Job.Id);
+        Jobs.Remove(row);
     }
 
     [RelayCommand(CanExecute = nameof(HasSelection))]
