@@ -111,7 +111,7 @@ public class Downloader : IDownloader
             SetStatus(task, DownloadStatus.Completed);
             _log.Information("Download completed: {FileName}", task.FileName);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             _log.Information("Download paused: {FileName}", task.FileName);
             await StateManager.SaveAsync(task);
@@ -156,16 +156,20 @@ public class Downloader : IDownloader
             {
                 if (active.TryGetValue(idx, out ActiveSegment? w) && w.Task.IsCompleted)
                 {
-                    if (w.Task.IsFaulted)
+                    if (!w.Task.IsCompletedSuccessfully)
                     {
-                        // One faulted segment ends the whole download. The base exception reaches
-                        // StartAsync, which saves state and marks the task Failed.
-                        throw w.Task.Exception!.GetBaseException();
+                        // One faulted segment, or one cancelled by something other than its own
+                        // token, ends the whole download. The other workers are stopped and waited
+                        // for, then the worker's exception reaches StartAsync, which saves state
+                        // and marks the task Failed.
+                        foreach (ActiveSegment other in active.Values) other.Cts.Cancel();
+                        await Task.WhenAll(active.Values.Select(a => Task.WhenAny(a.Task)));
+                        await w.Task;
                     }
 
                     // A worker that was cancelled by a split is already out of this dictionary, so
                     // only workers that ended on their own are removed here.
-                    active.TryRemove(idx, out _);
+                    if (active.TryRemove(idx, out ActiveSegment? done)) done.Cts.Dispose();
                 }
             }
 
@@ -198,7 +202,7 @@ public class Downloader : IDownloader
             // worker cleanup above from mistaking this for a real fault.
             if ((DateTime.UtcNow - lastSupervise).TotalMilliseconds >= SupervisorIntervalMs)
             {
-                TrySplitSlowSegments(task, pending, active);
+                await TrySplitSlowSegments(task, pending, active);
                 // State is saved on each supervision pass, every 3 s or more, so new split ranges
                 // and their progress survive a crash.
                 await StateManager.SaveAsync(task);
@@ -223,7 +227,8 @@ public class Downloader : IDownloader
             {
                 globalSpeed.Add(bytes);
 
-                long totalDownloaded = task.Segments.Sum(s => s.Downloaded);
+                long totalDownloaded;
+                lock (task.Segments) totalDownloaded = task.Segments.Sum(s => s.Downloaded);
 
                 ProgressChanged?.Invoke(this, new DownloadProgressEvent
                 {
@@ -240,7 +245,7 @@ public class Downloader : IDownloader
         {
             await _handler.DownloadSegmentAsync(segment, task.Url, task.Headers, progress, ct);
         }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
         }
     }
@@ -250,7 +255,7 @@ public class Downloader : IDownloader
     /// and big enough to be worth it, stops them and re-plans their remaining range
     /// as new segments that idle workers can claim.
     /// </summary>
-    private void TrySplitSlowSegments(
+    private async Task TrySplitSlowSegments(
         DownloadTask task,
         ConcurrentQueue<DownloadSegment> pending,
         ConcurrentDictionary<int, ActiveSegment> active)
@@ -302,8 +307,11 @@ public class Downloader : IDownloader
             }
 
             // The token is cancelled after the removal, so the loop never inspects this worker's
-            // cancelled task.
+            // cancelled task. The worker is waited for, so its last bytes are counted before the
+            // rest of its range is re-planned.
             victim.Cts.Cancel();
+            await Task.WhenAny(victim.Task);
+            victim.Cts.Dispose();
 
             _log.Debug("Splitting slow segment {Index} ({Speed:F0} B/s) for {FileName}",
                 idx, speed, task.FileName);

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net.Http.Headers;
 using MELLATRA.Core.Enums;
 using MELLATRA.Core.Events;
+using MELLATRA.Core.Interfaces;
 using MELLATRA.Core.Models;
 using MELLATRA.Engine;
 using MELLATRA.Engine.Queue;
@@ -167,6 +168,67 @@ public class DownloadEngineTests
         Assert.Equal(DownloadStatus.Failed, task.Status);
         Assert.False(File.Exists(dir.File(name)));
         StateManager.Delete(task);
+    }
+
+    /// <summary>The real handler, except that segment 0 throws at once; Running counts the segments still at work.</summary>
+    private sealed class FirstSegmentFails(Exception error) : IProtocolHandler
+    {
+        private readonly HttpProtocolHandler _http = new();
+        public int Running;
+
+        public bool CanHandle(string url) => _http.CanHandle(url);
+
+        public Task<ServerFileInfo> GetFileInfoAsync(string url, Dictionary<string, string> headers, CancellationToken ct = default) =>
+            _http.GetFileInfoAsync(url, headers, ct);
+
+        public async Task DownloadSegmentAsync(DownloadSegment segment, string url, Dictionary<string, string> headers,
+            IProgress<long> progress, CancellationToken ct = default)
+        {
+            if (segment.Index == 0) throw error;
+            Interlocked.Increment(ref Running);
+            try { await _http.DownloadSegmentAsync(segment, url, headers, progress, ct); }
+            finally { Interlocked.Decrement(ref Running); }
+        }
+    }
+
+    [Theory]
+    [InlineData(typeof(TaskCanceledException))]
+    [InlineData(typeof(IOException))]
+    public async Task AFailedSegmentFailsTheDownloadAndStopsTheOthers(Type errorType)
+    {
+        await using var server = await StartServerAsync();
+        using var dir = new TempDir();
+        var handler = new FirstSegmentFails((Exception)Activator.CreateInstance(errorType, "timed out")!);
+        var task = new DownloadTask { Url = $"{server.BaseUrl}/slow.bin", SavePath = dir.Path };
+
+        using (var queue = new DownloadQueue(handler, maxConcurrent: 3, maxSegmentsPerDownload: 2))
+            await Assert.ThrowsAsync(errorType, () => queue.EnqueueAsync(task));
+
+        Assert.Equal(DownloadStatus.Failed, task.Status);
+        Assert.Equal(0, handler.Running);
+        Assert.False(File.Exists(dir.File("slow.bin")));
+        StateManager.Delete(task);
+    }
+
+    [Fact]
+    public async Task DisposingTheQueueCancelsRunningAndWaitingDownloads()
+    {
+        await using var server = await StartServerAsync();
+        using var dir = new TempDir();
+        var queue = new DownloadQueue(new HttpProtocolHandler(), maxConcurrent: 1);
+        var running = new DownloadTask { Url = $"{server.BaseUrl}/slow.bin", SavePath = dir.Path };
+        var started = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        queue.ProgressChanged += (_, _) => started.TrySetResult();
+
+        Task first = queue.EnqueueAsync(running);
+        Task second = queue.EnqueueAsync(new DownloadTask { Url = $"{server.BaseUrl}/files/b.bin", SavePath = dir.Path });
+        await started.Task;
+        queue.Dispose();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first.WaitAsync(TimeSpan.FromSeconds(10)));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => second.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal(DownloadStatus.Paused, running.Status);
+        StateManager.Delete(running);
     }
 
     [Fact]

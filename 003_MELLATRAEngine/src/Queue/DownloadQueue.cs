@@ -24,6 +24,7 @@ public class DownloadQueue : IDisposable
     private readonly object            _activeLock = new();
 
     private bool _disposed;
+    private readonly CancellationTokenSource _disposing = new();
 
     public event EventHandler<DownloadProgressEvent>?    ProgressChanged;
     public event EventHandler<DownloadStatusChangedEvent>? StatusChanged;
@@ -109,7 +110,8 @@ public class DownloadQueue : IDisposable
         _log.Debug("Waiting for download slot: {FileName}  (active={Active}/{Max})",
             task.FileName, MaxConcurrent - _slots.CurrentCount, MaxConcurrent);
 
-        await _slots.WaitAsync(ct);
+        // Dispose also ends the wait, so no caller is left waiting on a disposed semaphore.
+        await _slots.WaitAsync(ct).WaitAsync(_disposing.Token);
         _log.Debug("Slot acquired for: {FileName}", task.FileName);
 
         // The linked source lets CancelAll stop this one download without cancelling the caller's
@@ -136,9 +138,9 @@ public class DownloadQueue : IDisposable
         {
             // Removal and Release run on success, failure and cancellation alike, so a slot is
             // never lost; Release happens only after WaitAsync succeeded, because a cancelled wait
-            // throws before the try.
+            // throws before the try, and not once Dispose has disposed the semaphore.
             lock (_activeLock) _active.Remove(entry);
-            _slots.Release();
+            if (!_disposed) _slots.Release();
             _log.Debug("Slot released for: {FileName}", task.FileName);
         }
     }
@@ -149,8 +151,9 @@ public class DownloadQueue : IDisposable
     {
         if (_disposed) return;
         _disposed = true;
-        // Cancelling before disposing the semaphore lets running downloads unwind.
+        // Cancelling before disposing the semaphore lets running and waiting downloads unwind.
         CancelAll();
+        _disposing.Cancel();
         _slots.Dispose();
     }
 
