@@ -40,8 +40,10 @@ public sealed class SchedulerService : IAsyncDisposable
         _scheduler = await new StdSchedulerFactory().GetScheduler(ct);
         await _scheduler.Start(ct);
 
-        // Re-schedule all enabled jobs from persisted store.
-        foreach (var saved in _repo.LoadAll().Where(j => j.IsEnabled))
+        // Re-schedule all enabled jobs from persisted store. A one-shot job that has run since its
+        // start time is done.
+        foreach (var saved in _repo.LoadAll().Where(j => j.IsEnabled &&
+                     !(j.Repeat == RepeatMode.Once && j.LastRan >= j.StartAt)))
             await ScheduleInternalAsync(saved, ct);
     }
 

@@ -157,16 +157,56 @@ public class SchedulerTests
         Assert.Null(stored?.LastRan);
     }
 
+    [Fact]
+    public async Task AJobDeletedDuringItsDownloadStaysDeleted()
+    {
+        ScheduledJob job = FutureJob();
+
+        (List<ScheduledJob> called, ScheduledJob? stored) =
+            await TriggerAsync(job, schedule: true, duringDownload: service => service.UnscheduleAsync(job.Id));
+
+        Assert.Single(called);
+        Assert.Null(stored);
+    }
+
+    [Fact]
+    public async Task AOneShotJobThatRanIsNotScheduledAgainAtStart()
+    {
+        DateTimeOffset now = DateTimeOffset.UtcNow;
+        var ran = new ScheduledJob { Url = "http://127.0.0.1:1/a.zip", StartAt = now.AddHours(-2), LastRan = now.AddHours(-1) };
+        var missed = new ScheduledJob { Url = "http://127.0.0.1:1/b.zip", StartAt = now.AddHours(-2) };
+        using var repo = new SchedulerRepository();
+        var service = new SchedulerService(repo, (_, _) => Task.CompletedTask);
+        repo.Upsert(ran);
+        repo.Upsert(missed);
+        try
+        {
+            await service.StartAsync();
+
+            IScheduler quartz = await new StdSchedulerFactory().GetScheduler();
+            Assert.False(await quartz.CheckExists(new JobKey($"job-{ran.Id}", "mellatra")));
+            Assert.True(await quartz.CheckExists(new JobKey($"job-{missed.Id}", "mellatra")));
+        }
+        finally
+        {
+            await service.StopAsync();
+            repo.Delete(ran.Id);
+            repo.Delete(missed.Id);
+        }
+    }
+
     /// <summary>
     /// Stores the job (when asked), starts the service as App does, triggers the job and waits
     /// until Quartz has run it; returns the jobs the download callback received and the stored row.
     /// </summary>
-    private static async Task<(List<ScheduledJob> Called, ScheduledJob? Stored)> TriggerAsync(ScheduledJob job, bool schedule)
+    private static async Task<(List<ScheduledJob> Called, ScheduledJob? Stored)> TriggerAsync(
+        ScheduledJob job, bool schedule, Func<SchedulerService, Task>? duringDownload = null)
     {
         NetworkChecker.PingHost = "127.0.0.1";
         using var repo = new SchedulerRepository();
         var called = new List<ScheduledJob>();
-        var service = new SchedulerService(repo, (j, _) => { called.Add(j); return Task.CompletedTask; });
+        SchedulerService service = null!;
+        service = new SchedulerService(repo, (j, _) => { called.Add(j); return duringDownload?.Invoke(service) ?? Task.CompletedTask; });
         try
         {
             if (schedule) await service.ScheduleAsync(job);

@@ -76,9 +76,13 @@ public class DownloadJob : IJob
 
         // ── Step 4: Update last-ran ───────────────────────────────────────
         job.LastRan = DateTimeOffset.UtcNow;
-        // Writes the whole row loaded at the start of the run, so it replaces any edit saved
-        // during the download.
-        repo.Upsert(job);
+        // The row is read again, so an edit saved during the download is kept and a job deleted
+        // meanwhile stays deleted.
+        if (repo.Load(jobId) is { } saved)
+        {
+            saved.LastRan = job.LastRan;
+            repo.Upsert(saved);
+        }
 
         // ── Step 5: Run post-action ───────────────────────────────────────
         PostActionRunner.Execute(job.PostAction, job.PostActionProgram);

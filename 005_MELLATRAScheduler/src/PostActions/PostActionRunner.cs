@@ -48,7 +48,7 @@ public static class PostActionRunner
                     Process.Start(new ProcessStartInfo(program)
                     {
                         UseShellExecute = true,
-                    });
+                    })?.Dispose();
                 }
                 break;
         }
@@ -62,5 +62,5 @@ public static class PostActionRunner
         {
             CreateNoWindow = true,
             UseShellExecute = false,
-        });
+        })?.Dispose();
 }

@@ -12,7 +12,7 @@ public sealed class SchedulerRepository : IDisposable
 {
     /// <summary>
     /// One connection is kept open for the object's whole lifetime and used by both the service and
-    /// the Quartz job threads.
+    /// the Quartz job threads, one at a time under a lock on it.
     /// </summary>
     private readonly SqliteConnection _conn;
     private bool _disposed;
@@ -31,84 +31,96 @@ public sealed class SchedulerRepository : IDisposable
 
     public void Upsert(ScheduledJob job)
     {
-        using var cmd = _conn.CreateCommand();
-        // The upsert is keyed on id. created_at is left out of the update list, so the first
-        // creation time survives later edits.
-        cmd.CommandText = """
-            INSERT INTO scheduled_jobs (
-                id, name, url, save_path, repeat_mode,
-                start_at, day_of_week, min_speed_kbps,
-                post_action, post_action_program,
-                is_enabled, last_ran, next_run, created_at)
-            VALUES (
-                $id, $name, $url, $save_path, $repeat,
-                $start_at, $dow, $min_speed,
-                $post_action, $post_program,
-                $enabled, $last_ran, $next_run, $created_at)
-            ON CONFLICT(id) DO UPDATE SET
-                name               = excluded.name,
-                url                = excluded.url,
-                save_path          = excluded.save_path,
-                repeat_mode        = excluded.repeat_mode,
-                start_at           = excluded.start_at,
-                day_of_week        = excluded.day_of_week,
-                min_speed_kbps     = excluded.min_speed_kbps,
-                post_action        = excluded.post_action,
-                post_action_program= excluded.post_action_program,
-                is_enabled         = excluded.is_enabled,
-                last_ran           = excluded.last_ran,
-                next_run           = excluded.next_run;
-            """;
-        cmd.Parameters.AddWithValue("$id", job.Id.ToString());
-        cmd.Parameters.AddWithValue("$name", job.Name);
-        cmd.Parameters.AddWithValue("$url", job.Url);
-        cmd.Parameters.AddWithValue("$save_path", job.SavePath);
-        cmd.Parameters.AddWithValue("$repeat", (int)job.Repeat);
-        // The round-trip "O" format keeps the offset. Sorting start_at as text matches time order
-        // only when the offsets are the same.
-        cmd.Parameters.AddWithValue("$start_at", job.StartAt.ToString("O"));
-        // A null value must be sent as DBNull to store SQL NULL.
-        cmd.Parameters.AddWithValue("$dow", job.DayOfWeek.HasValue ? (object)job.DayOfWeek.Value : DBNull.Value);
-        cmd.Parameters.AddWithValue("$min_speed", job.MinSpeedKbps);
-        cmd.Parameters.AddWithValue("$post_action", (int)job.PostAction);
-        cmd.Parameters.AddWithValue("$post_program", job.PostActionProgram);
-        cmd.Parameters.AddWithValue("$enabled", job.IsEnabled ? 1 : 0);
-        cmd.Parameters.AddWithValue("$last_ran", job.LastRan.HasValue ? job.LastRan.Value.ToString("O") : DBNull.Value);
-        cmd.Parameters.AddWithValue("$next_run", job.NextRun.HasValue ? job.NextRun.Value.ToString("O") : DBNull.Value);
-        cmd.Parameters.AddWithValue("$created_at", job.CreatedAt.ToString("O"));
-        cmd.ExecuteNonQuery();
+        lock (_conn)
+        {
+            using var cmd = _conn.CreateCommand();
+            // The upsert is keyed on id. created_at is left out of the update list, so the first
+            // creation time survives later edits.
+            cmd.CommandText = """
+                INSERT INTO scheduled_jobs (
+                    id, name, url, save_path, repeat_mode,
+                    start_at, day_of_week, min_speed_kbps,
+                    post_action, post_action_program,
+                    is_enabled, last_ran, next_run, created_at)
+                VALUES (
+                    $id, $name, $url, $save_path, $repeat,
+                    $start_at, $dow, $min_speed,
+                    $post_action, $post_program,
+                    $enabled, $last_ran, $next_run, $created_at)
+                ON CONFLICT(id) DO UPDATE SET
+                    name               = excluded.name,
+                    url                = excluded.url,
+                    save_path          = excluded.save_path,
+                    repeat_mode        = excluded.repeat_mode,
+                    start_at           = excluded.start_at,
+                    day_of_week        = excluded.day_of_week,
+                    min_speed_kbps     = excluded.min_speed_kbps,
+                    post_action        = excluded.post_action,
+                    post_action_program= excluded.post_action_program,
+                    is_enabled         = excluded.is_enabled,
+                    last_ran           = excluded.last_ran,
+                    next_run           = excluded.next_run;
+                """;
+            cmd.Parameters.AddWithValue("$id", job.Id.ToString());
+            cmd.Parameters.AddWithValue("$name", job.Name);
+            cmd.Parameters.AddWithValue("$url", job.Url);
+            cmd.Parameters.AddWithValue("$save_path", job.SavePath);
+            cmd.Parameters.AddWithValue("$repeat", (int)job.Repeat);
+            // Stored in UTC with the round-trip "O" format, so every row has the same offset and
+            // sorting start_at as text matches time order.
+            cmd.Parameters.AddWithValue("$start_at", job.StartAt.ToUniversalTime().ToString("O"));
+            // A null value must be sent as DBNull to store SQL NULL.
+            cmd.Parameters.AddWithValue("$dow", job.DayOfWeek.HasValue ? (object)job.DayOfWeek.Value : DBNull.Value);
+            cmd.Parameters.AddWithValue("$min_speed", job.MinSpeedKbps);
+            cmd.Parameters.AddWithValue("$post_action", (int)job.PostAction);
+            cmd.Parameters.AddWithValue("$post_program", job.PostActionProgram);
+            cmd.Parameters.AddWithValue("$enabled", job.IsEnabled ? 1 : 0);
+            cmd.Parameters.AddWithValue("$last_ran", job.LastRan.HasValue ? job.LastRan.Value.ToString("O") : DBNull.Value);
+            cmd.Parameters.AddWithValue("$next_run", job.NextRun.HasValue ? job.NextRun.Value.ToString("O") : DBNull.Value);
+            cmd.Parameters.AddWithValue("$created_at", job.CreatedAt.ToString("O"));
+            cmd.ExecuteNonQuery();
+        }
     }
 
     public void Delete(Guid id)
     {
-        using var cmd = _conn.CreateCommand();
-        cmd.CommandText = "DELETE FROM scheduled_jobs WHERE id = $id;";
-        cmd.Parameters.AddWithValue("$id", id.ToString());
-        cmd.ExecuteNonQuery();
+        lock (_conn)
+        {
+            using var cmd = _conn.CreateCommand();
+            cmd.CommandText = "DELETE FROM scheduled_jobs WHERE id = $id;";
+            cmd.Parameters.AddWithValue("$id", id.ToString());
+            cmd.ExecuteNonQuery();
+        }
     }
 
     // ── Read ─────────────────────────────────────────────────────────────────
 
     public IReadOnlyList<ScheduledJob> LoadAll()
     {
-        using var cmd = _conn.CreateCommand();
-        // Ordering is textual on the stored ISO strings.
-        cmd.CommandText = "SELECT * FROM scheduled_jobs ORDER BY start_at ASC;";
-        var list = new List<ScheduledJob>();
-        using var r = cmd.ExecuteReader();
-        while (r.Read())
-            list.Add(Map(r));
-        return list;
+        lock (_conn)
+        {
+            using var cmd = _conn.CreateCommand();
+            // Ordering is textual on the stored ISO strings.
+            cmd.CommandText = "SELECT * FROM scheduled_jobs ORDER BY start_at ASC;";
+            var list = new List<ScheduledJob>();
+            using var r = cmd.ExecuteReader();
+            while (r.Read())
+                list.Add(Map(r));
+            return list;
+        }
     }
 
     public ScheduledJob? Load(Guid id)
     {
-        using var cmd = _conn.CreateCommand();
-        cmd.CommandText = "SELECT * FROM scheduled_jobs WHERE id = $id LIMIT 1;";
-        cmd.Parameters.AddWithValue("$id", id.ToString());
-        using var r = cmd.ExecuteReader();
-        // Returns null when the id is not found; DownloadJob then treats the job as removed.
-        return r.Read() ? Map(r) : null;
+        lock (_conn)
+        {
+            using var cmd = _conn.CreateCommand();
+            cmd.CommandText = "SELECT * FROM scheduled_jobs WHERE id = $id LIMIT 1;";
+            cmd.Parameters.AddWithValue("$id", id.ToString());
+            using var r = cmd.ExecuteReader();
+            // Returns null when the id is not found; DownloadJob then treats the job as removed.
+            return r.Read() ? Map(r) : null;
+        }
     }
 
     // ── Helpers ──────────────────────────────────────────────────────────────

@@ -81,6 +81,6 @@ public static class NetworkChecker
         psi.ArgumentList.Add("interface");
         psi.ArgumentList.Add(iface.Name);
         psi.ArgumentList.Add("disabled");
-        Process.Start(psi);
+        Process.Start(psi)?.Dispose();
     }
 }
