@@ -143,7 +143,15 @@ public partial class FfmpegWrapper
         // discarded.
         _ = process.StandardOutput.ReadToEndAsync(ct);
 
-        await process.WaitForExitAsync(ct);
+        try
+        {
+            await process.WaitForExitAsync(ct);
+        }
+        catch (OperationCanceledException)
+        {
+            process.Kill(entireProcessTree: true);
+            throw;
+        }
 
         // The whole captured error output goes into the message, since the exit code alone says
         // little.

@@ -90,6 +90,20 @@ public class MediaGrabberTests(ClipServer clip) : IClassFixture<ClipServer>
     }
 
     [Fact]
+    public async Task CancellingAConversionStopsFfmpeg()
+    {
+        using var dir = new TempDir();
+        string input = dir.File("live.mp4");
+        await Process.Start("mkfifo", [input]).WaitForExitAsync();   // an input nobody has written yet
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            _grabber.ExtractMp3Async(input, dir.File("live.mp3"), ct: cts.Token));
+
+        Assert.True(SpinWait.SpinUntil(() => Process.GetProcessesByName("ffmpeg").Length == 0, TimeSpan.FromSeconds(5)));
+    }
+
+    [Fact]
     public async Task MissingPageThrowsAndIsNotSupported()
     {
         string missing = $"{clip.Server.BaseUrl}/missing.mp4";
