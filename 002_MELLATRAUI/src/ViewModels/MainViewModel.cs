@@ -589,13 +589,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // Row-level pause goes through the same token table as the toolbar Pause command.
         vm.PauseRequested  += v => { lock (_ctsLock) { if (_taskCts.TryGetValue(v.Task.Id, out var c)) c.Cancel(); } };
         vm.ResumeRequested += v => ResumeTask(v.Task);
-        vm.DeleteRequested += v =>
-        {
-            lock (_ctsLock) { if (_taskCts.TryGetValue(v.Task.Id, out var c)) c.Cancel(); }
-            AllDownloads.Remove(v);
-            _repo.Delete(v.Task.Id);
-            ApplyCategoryFilter();
-        };
+        // Row-level delete goes through DeleteItems, so a running download is cancelled as well.
+        vm.DeleteRequested += v => DeleteItems([v]);
         return vm;
     }
 
