@@ -17,7 +17,6 @@ using MELLATRA.UI.Data;
 using MELLATRA.UI.Services;
 using MELLATRA.UI.Views;
 using MELLATRA.Licensing;
-using ContextLicenseChecker = MELLATRA.Licensing.LicenseChecker;
 
 namespace MELLATRA.UI.ViewModels;
 
@@ -42,7 +41,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty] private int _activeCount;
 
     // ── Feature: license status bar ──────────────────────────────────────────
-    private readonly ContextLicenseChecker? _licenseChecker;
+    private readonly LicenseChecker? _licenseChecker;
     [ObservableProperty] private string _licenseBadge = "🔑 License";
     [ObservableProperty] private string _licenseTooltip = "Click to manage license";
 
@@ -52,7 +51,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     public MainViewModel(AppSettings settings, DownloadRepository repo,
                          SchedulerRepository? schedulerRepo = null,
                          SchedulerService? schedulerService = null,
-                         ContextLicenseChecker? licenseChecker = null)
+                         LicenseChecker? licenseChecker = null)
     {
         _settings         = settings;
         _repo             = repo;
@@ -161,7 +160,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// Returns the name unchanged if it is free, otherwise the first free "name (n).ext" starting
     /// at 1, e.g. "a.zip" becomes "a (1).zip" or "a (2).zip".
     /// </summary>
-    private static string UniqueFilePath(string saveDir, string fileName)
+    private static string UniqueFileName(string saveDir, string fileName)
     {
         if (!File.Exists(Path.Combine(saveDir, fileName))) return fileName;
         var name = Path.GetFileNameWithoutExtension(fileName);
@@ -175,7 +174,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         // Picks a free name before the record is saved, so an existing file on disk is never
         // overwritten.
-        task.FileName = UniqueFilePath(task.SavePath, task.FileName);
+        task.FileName = UniqueFileName(task.SavePath, task.FileName);
         var vm = CreateItemVm(task);
         AllDownloads.Insert(0, vm);
         ApplyCategoryFilter();
@@ -426,7 +425,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                               .Replace(" ", "_");
         var ext       = vm.ExtractMp3 ? ".mp3" : ".mp4";
         var grabFileName = safeLabel + ext;
-        grabFileName  = UniqueFilePath(savePath, grabFileName);
+        grabFileName  = UniqueFileName(savePath, grabFileName);
         var fullPath  = Path.Combine(savePath, grabFileName);
 
         // Any size that is not positive is treated as unknown.
