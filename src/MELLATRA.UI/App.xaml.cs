@@ -83,8 +83,6 @@ public partial class App : Application
             cacheDirectory: licenseDir);
         _licenseChecker.LicenseChanged += OnLicenseChanged;
 
-        var startArgs = e.Args;
-
         // The dialog below runs before any main window exists, and ShutdownMode is explicit, so
         // closing it does not end the app by itself.
         var checkResult = await _licenseChecker.CheckOnStartupAsync();
@@ -105,19 +103,19 @@ public partial class App : Application
             }
         }
 
-        var repo = new MELLATRA.UI.Data.DownloadRepository();
+        var repo = new DownloadRepository();
 
-        _schedulerRepo = new MELLATRA.Scheduler.Storage.SchedulerRepository();
+        _schedulerRepo = new SchedulerRepository();
         // The callback dereferences _mainVm, which is assigned just below, so scheduled jobs must
         // not fire before StartAsync further down.
-        _schedulerService = new MELLATRA.Scheduler.SchedulerService(
+        _schedulerService = new SchedulerService(
             _schedulerRepo,
             (job, ct) => _mainVm!.StartScheduledDownloadAsync(job, ct));
 
-        _mainVm = new MELLATRA.UI.ViewModels.MainViewModel(
+        _mainVm = new MainViewModel(
             Settings, repo, _schedulerRepo, _schedulerService, _licenseChecker
             );
-        _mainWindow = new MELLATRA.UI.Views.MainWindow(_mainVm);
+        _mainWindow = new MainWindow(_mainVm);
         MainWindow = _mainWindow;
         _mainWindow.Closing += OnMainWindowClosing;
 
@@ -130,12 +128,12 @@ public partial class App : Application
         _schedulerService.StartAsync();
 
         // Start background update check (errors are silently ignored; does not affect startup)
-        _ = MELLATRA.UI.Services.AutoUpdater.CheckAsync(
+        _ = AutoUpdater.CheckAsync(
             silent: true,
             serverUrl: Settings.UpdateServerUrl);
 
         // With --minimized the window is never shown and the app lives only in the tray.
-        if (startArgs.Contains("--minimized"))
+        if (e.Args.Contains("--minimized"))
             _mainWindow.Hide();
         else
         {

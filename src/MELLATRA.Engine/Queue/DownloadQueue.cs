@@ -65,7 +65,7 @@ public class DownloadQueue : IDisposable
         CancellationToken ct = default)
     {
         // Items are enqueued in ascending order of their priority value
-        var sorted = items.OrderBy(x => (int)x.Priority);
+        var sorted = items.OrderBy(x => x.Priority);
         // Ordering only affects the order in which the calls begin waiting; the returned task
         // completes when every item has finished and faults if any fails.
         return Task.WhenAll(sorted.Select(x => EnqueueAsync(x.Task, x.Priority, ct)));

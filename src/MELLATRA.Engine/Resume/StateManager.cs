@@ -63,7 +63,7 @@ public static class StateManager
             return null;
         }
 
-        var task = new DownloadTask
+        return new DownloadTask
         {
             Id = state.TaskId,
             Url = state.Url,
@@ -84,8 +84,6 @@ public static class StateManager
                 })
             ]
         };
-
-        return task;
     }
 
     public static void Delete(DownloadTask task)

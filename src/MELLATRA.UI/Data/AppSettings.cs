@@ -78,7 +78,7 @@ public class AppSettings
     {
         // Bandwidth limiter — prefer MaxSpeedKbps (KB/s) then BandwidthLimitKbps
         var limitKbps = MaxSpeedKbps > 0 ? MaxSpeedKbps
-                      : BandwidthLimitKbps > 0 ? (long)BandwidthLimitKbps
+                      : BandwidthLimitKbps > 0 ? BandwidthLimitKbps
                       : 0L;
         BandwidthLimiter.Instance.LimitBytesPerSecond = limitKbps * 1024;
 

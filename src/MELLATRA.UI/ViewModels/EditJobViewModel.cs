@@ -98,7 +98,7 @@ public partial class EditJobViewModel : ObservableObject
             Repeat = job.Repeat,
             StartDate = localStart.Date,
             StartTime = localStart.ToString("HH:mm"),
-            DayOfWeek = (int?)job.DayOfWeek ?? (int)localStart.DayOfWeek,
+            DayOfWeek = job.DayOfWeek ?? (int)localStart.DayOfWeek,
             MinSpeedKbps = job.MinSpeedKbps,
             PostAction = job.PostAction,
             PostProgram = job.PostActionProgram,

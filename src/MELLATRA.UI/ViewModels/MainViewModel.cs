@@ -424,8 +424,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         var safeLabel = format.Label.Split('·')[0].Trim()
                               .Replace(" ", "_");
         var ext       = vm.ExtractMp3 ? ".mp3" : ".mp4";
-        var grabFileName = safeLabel + ext;
-        grabFileName  = UniqueFileName(savePath, grabFileName);
+        var grabFileName = UniqueFileName(savePath, safeLabel + ext);
         var fullPath  = Path.Combine(savePath, grabFileName);
 
         // Any size that is not positive is treated as unknown.
