@@ -11,10 +11,10 @@ public static class RegistryInstaller
     private const string HostName = "com.mellatra.host";
     private static readonly string[] ChromeEdgePaths =
     [
-        @"Software\Google\Chrome\NativeMessagingHosts\com.mellatra.host",
-        @"Software\Microsoft\Edge\NativeMessagingHosts\com.mellatra.host",
+        $@"Software\Google\Chrome\NativeMessagingHosts\{HostName}",
+        $@"Software\Microsoft\Edge\NativeMessagingHosts\{HostName}",
     ];
-    private const string FirefoxPath = @"Software\Mozilla\NativeMessagingHosts\com.mellatra.host";
+    private const string FirefoxPath = $@"Software\Mozilla\NativeMessagingHosts\{HostName}";
 
     /// <summary>
     /// Writes both manifest files first, then points the Chrome and Edge keys at the Chrome-format
