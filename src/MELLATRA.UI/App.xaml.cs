@@ -43,7 +43,8 @@ public partial class App : Application
     /// </summary>
     private async void OnStartup(object sender, StartupEventArgs e)
     {
-        // Prevent Wpf.Ui ThemesDictionary from changing ShutdownMode from OnLastWindowClose to OnMainWindowClose
+        // Only an explicit Shutdown ends the app, so neither the licence dialog closing nor the main
+        // window hiding to the tray does.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
         // Event handling for single instance
@@ -68,7 +69,6 @@ public partial class App : Application
         // When this is the primary instance, start a task to listen for signals
         _ = Task.Run(MonitorShowWindowAsync);
 
-        // --- Following the original startup procedure ---
         AppLogger.Initialize();
         GlobalErrorHandler.Register(this);
         Settings = AppSettings.Load();
@@ -140,7 +140,7 @@ public partial class App : Application
             _mainWindow.Show();
             _mainWindow.Activate();
 
-            //(Bugfix)Maximized state is not restored properly due to theme change, so force it only here
+            // Maximized state is not restored properly due to theme change, so force it only here
             _mainWindow.WindowState = WindowState.Normal;
         }
     }

@@ -46,8 +46,8 @@ public partial class LicenseActivationViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The key must be at least 10 characters once surrounding whitespace is trimmed. Line 15 makes
-    /// the command re-check this whenever LicenseKey changes.
+    /// The key must be at least 10 characters once surrounding whitespace is trimmed.
+    /// NotifyCanExecuteChangedFor on LicenseKey makes the command re-check this whenever it changes.
     /// </summary>
     private bool CanActivate() => !IsBusy && LicenseKey.Trim().Length >= 10;
 

@@ -40,7 +40,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty] private double _totalSpeed;
     [ObservableProperty] private int _activeCount;
 
-    // ── Feature: license status bar ──────────────────────────────────────────
+    // ── License status bar ───────────────────────────────────────────────────
     private readonly LicenseChecker? _licenseChecker;
     [ObservableProperty] private string _licenseBadge = "🔑 License";
     [ObservableProperty] private string _licenseTooltip = "Click to manage license";
@@ -220,8 +220,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private Task ResumeTask(DownloadTask task)
     {
         task.Status   = DownloadStatus.Queued;
-        // Existing comment explains segments; status goes back to Queued so the queue treats this
-        // as a new run.
+        // Status goes back to Queued so the queue treats this as a new run.
         task.Segments = []; // clear paused segment state so EnqueueAsync probes fresh
         var cts = new CancellationTokenSource();
         lock (_ctsLock) _taskCts[task.Id] = cts;
